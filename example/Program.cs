@@ -90,6 +90,14 @@ namespace ExampleHost
             return missile;
         }
 
+        // A missile of the shooter's, in flight that far from the target
+        public static Mission.Missile MissileNear(Agent shooter, Agent target, float distance)
+        {
+            Mission.Missile missile = Shoot(shooter, EquipmentIndex.Weapon0);
+            missile.Entity.SetGlobalFrame(new MatrixFrame(Mat3.Identity, new Vec3(target.Position.x + distance, target.Position.y, target.Position.z)));
+            return missile;
+        }
+
         public static void Land(Mission.Missile missile, Vec3 position)
         {
             MatrixFrame frame = new MatrixFrame(Mat3.Identity, position);
@@ -140,8 +148,7 @@ namespace ExampleHost
             Console.WriteLine("[host] Grapple bolt landed at (30, 12, 0): he stands at " + main.Position);
 
             Raise(behaviour => behaviour.OnMissileHit(enemy, main, false));
-            Mission.Missile arrow = Shoot(enemy, EquipmentIndex.Weapon0);
-            arrow.Entity.SetGlobalFrame(new MatrixFrame(Mat3.Identity, new Vec3(main.Position.x - 5f, main.Position.y, 1.5f)));
+            Mission.Missile arrow = MissileNear(enemy, main, 5f);
             WaitFor(() => !mission.Missiles.Contains(arrow), 2000);
             Light light = LightOn(main);
             Console.WriteLine("[host] Hit by an arrow: " + (light == null ? "no light" : "light of radius " + light.Radius + " and intensity " + light.Intensity + " on bone " + main.AgentVisuals.GetSkeleton().Components[light])

@@ -59,13 +59,6 @@ namespace DeflectiveArmor.Tests
             return Agent.Main.Position;
         }
 
-        private static Mission.Missile MissileNearMain(Agent shooter, float distance)
-        {
-            Mission.Missile missile = Program.Shoot(shooter, EquipmentIndex.Weapon0);
-            missile.Entity.SetGlobalFrame(new MatrixFrame(Mat3.Identity, new Vec3(Agent.Main.Position.x + distance, Agent.Main.Position.y, Agent.Main.Position.z)));
-            return missile;
-        }
-
         private void StartFieldBattleAndTick(float timeOfDay)
         {
             Program.StartBattle(_module, Mission.MissionTeamAITypeEnum.FieldBattle, timeOfDay);
@@ -177,9 +170,9 @@ namespace DeflectiveArmor.Tests
         {
             StartFieldBattleAndTick(12f);
             Program.Raise(behaviour => behaviour.OnMissileHit(Enemy, Agent.Main, false));
-            Mission.Missile near = MissileNearMain(Enemy, 5f);
-            Mission.Missile far = MissileNearMain(Enemy, 9f);
-            Mission.Missile own = MissileNearMain(Agent.Main, 5f);
+            Mission.Missile near = Program.MissileNear(Enemy, Agent.Main, 5f);
+            Mission.Missile far = Program.MissileNear(Enemy, Agent.Main, 9f);
+            Mission.Missile own = Program.MissileNear(Agent.Main, Agent.Main, 5f);
 
             Light light = AuraLight(1000);
             Assert.Equal(5f, light.Radius);
@@ -256,7 +249,7 @@ namespace DeflectiveArmor.Tests
             Program.Hit(Enemy, EquipmentIndex.Weapon1);
 
             Program.Raise(behaviour => behaviour.OnRemoveBehaviour());
-            Mission.Missile near = MissileNearMain(Enemy, 5f);
+            Mission.Missile near = Program.MissileNear(Enemy, Agent.Main, 5f);
 
             Thread.Sleep(2500);
             Assert.Contains(near, Mission.Current.Missiles);
