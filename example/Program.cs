@@ -32,6 +32,12 @@ namespace ExampleHost
             return module;
         }
 
+        // Where the module's LogHelper writes today
+        public static string LogFile
+        {
+            get { return BasePath.Name + "Modules/DeflectiveArmor/Log/MW_" + DateTime.Now.ToString("yyyy-MM-dd") + ".log"; }
+        }
+
         public static ItemObject Item(string name)
         {
             return ItemObject.All.First(item => item.Name == name);
@@ -164,10 +170,9 @@ namespace ExampleHost
             Console.WriteLine("[host] He falls: health " + main.Health);
 
             Raise(behaviour => behaviour.OnRemoveBehaviour());
-            string log = BasePath.Name + "Modules/DeflectiveArmor/Log/MW_" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
             // Shared for reading: an aborted aura thread may still write its last line
-            using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                Console.WriteLine("[host] Mission ended; the module's log " + log + " ends with: " + reader.ReadToEnd().TrimEnd().Split('\n').Last());
+            using (StreamReader reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Console.WriteLine("[host] Mission ended; the module's log " + LogFile + " ends with: " + reader.ReadToEnd().TrimEnd().Split('\n').Last());
         }
     }
 }

@@ -16,7 +16,6 @@ namespace DeflectiveArmor.Tests
     // Through the module as the example host joins it. The game's state is static, so the tests of this one class run one at a time.
     public class ModuleTests : IDisposable
     {
-        private static readonly string LogFile = BasePath.Name + "Modules/DeflectiveArmor/Log/MW_" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
         private readonly TextWriter _console = Console.Out;
         private readonly StringWriter _messages = new StringWriter();
         private readonly MBSubModuleBase _module;
@@ -24,7 +23,7 @@ namespace DeflectiveArmor.Tests
         public ModuleTests()
         {
             Console.SetOut(_messages);
-            File.Delete(LogFile);
+            File.Delete(Program.LogFile);
             _module = Program.LoadModule("DeflectiveArmor");
             Program.NewCampaign();
         }
@@ -71,7 +70,7 @@ namespace DeflectiveArmor.Tests
             dynamic config = ((dynamic)_module).config;
             Assert.Equal("Viper Grapple", (string)config.Grapple);
             Assert.True((bool)config.Effect);
-            Assert.Contains("Viper set Effect : True", File.ReadAllText(LogFile));
+            Assert.Contains("Viper set Effect : True", File.ReadAllText(Program.LogFile));
         }
 
         [Fact]
@@ -91,7 +90,7 @@ namespace DeflectiveArmor.Tests
             dynamic config = ((dynamic)module).config;
             Assert.True((bool)config.DebugOutput);
             Assert.Null((string)config.Armor);
-            Assert.Contains("General opening error", File.ReadAllText(LogFile));
+            Assert.Contains("General opening error", File.ReadAllText(Program.LogFile));
         }
 
         [Fact]
