@@ -124,6 +124,7 @@ namespace ExampleHost
             return agent.AgentVisuals.GetSkeleton().Components.Keys.OfType<Light>().FirstOrDefault();
         }
 
+        // The game ticks the mission every 20 ms until the condition holds, for at most that long
         public static bool WaitFor(Func<bool> condition, int milliseconds)
         {
             for (int waited = 0; !condition(); waited += 20)
@@ -131,6 +132,7 @@ namespace ExampleHost
                 if (waited >= milliseconds)
                     return false;
                 Thread.Sleep(20);
+                Raise(behaviour => behaviour.OnMissionTick(0.02f));
             }
             return true;
         }

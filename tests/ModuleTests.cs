@@ -173,13 +173,18 @@ namespace DeflectiveArmor.Tests
             Mission.Missile far = Program.MissileNear(Enemy, Agent.Main, 9f);
             Mission.Missile own = Program.MissileNear(Agent.Main, Agent.Main, 5f);
 
+            // The aura's engine calls wait for the game thread's tick
+            Thread.Sleep(300);
+            Assert.Null(Program.LightOn(Agent.Main));
+            Assert.Contains(near, Mission.Current.Missiles);
+
             Light light = AuraLight(1000);
             Assert.Equal(5f, light.Radius);
             Assert.Equal(7f, light.Intensity);
             Assert.Equal(13, Agent.Main.AgentVisuals.GetSkeleton().Components[light]);
             Assert.True(Program.WaitFor(() => !Mission.Current.Missiles.Contains(near), 1000));
             Assert.True(near.Entity.IsRemoved);
-            Thread.Sleep(100);
+            Program.WaitFor(() => false, 100);
             Assert.Equal(new[] { far, own }, Mission.Current.Missiles);
         }
 
@@ -203,6 +208,10 @@ namespace DeflectiveArmor.Tests
             StartFieldBattleAndTick(12f);
             Program.Hit(Enemy, EquipmentIndex.Weapon1);
 
+            // The poison's blow waits for the game thread's tick
+            Thread.Sleep(2500);
+            Assert.Equal(80f, Enemy.Health);
+
             Assert.True(Program.WaitFor(() => Enemy.Health < 80f, 3000));
             Assert.Equal(70f, Enemy.Health);
             Assert.Contains("Looter Dot damage : 10", _messages.ToString());
@@ -219,7 +228,7 @@ namespace DeflectiveArmor.Tests
             Program.Hit(Enemy, EquipmentIndex.Weapon2);
             Program.Hit(horse, EquipmentIndex.Weapon1);
 
-            Thread.Sleep(2500);
+            Program.WaitFor(() => false, 2500);
             Assert.Equal(80f, Enemy.Health);
             Assert.Equal(80f, horse.Health);
         }
@@ -246,11 +255,13 @@ namespace DeflectiveArmor.Tests
             Program.Raise(behaviour => behaviour.OnMissileHit(Enemy, Agent.Main, false));
             Assert.NotNull(AuraLight(1000));
             Program.Hit(Enemy, EquipmentIndex.Weapon1);
+            // The aura's work waiting for a tick goes with the mission
+            Thread.Sleep(50);
 
             Program.Raise(behaviour => behaviour.OnRemoveBehaviour());
             Mission.Missile near = Program.MissileNear(Enemy, Agent.Main, 5f);
 
-            Thread.Sleep(2500);
+            Program.WaitFor(() => false, 2500);
             Assert.Contains(near, Mission.Current.Missiles);
             Assert.Equal(80f, Enemy.Health);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -30,6 +31,9 @@ namespace DeflectiveArmor
 
         private static List<Agent> _Poisonned = new List<Agent>();
 
+        // Engine calls of the aura thread and the poison timer, run on the game thread at its next mission tick
+        private static ConcurrentQueue<Action> _GameThread = new ConcurrentQueue<Action>();
+
         public ArmorLogic(ConfigParam skills)
         {
             config = skills;
@@ -49,7 +53,7 @@ namespace DeflectiveArmor
                 _Radius = 3f;
             }
 
-            _TimerDot = new System.Threading.Timer(DotApply, null, 2000, 2000);
+            _TimerDot = new System.Threading.Timer(state => _GameThread.Enqueue(() => DotApply(state)), null, 2000, 2000);
 
             OnMainAgentWieldedItemChange();
             Agent.Main.OnMainAgentWieldedItemChange += OnMainAgentWieldedItemChange;
@@ -67,6 +71,8 @@ namespace DeflectiveArmor
 
             if (_TimerDot != null)
                 _TimerDot.Dispose();
+
+            _GameThread = new ConcurrentQueue<Action>();
 
             base.OnRemoveBehaviour();
         }
@@ -99,6 +105,10 @@ namespace DeflectiveArmor
                 return;
             try
             {
+                Action action;
+                while (_GameThread.TryDequeue(out action))
+                    action();
+
                 bool flag = !_initialized && Mission.Current != null && Agent.Main != null && Hero.MainHero != null;
                 if (flag)
                 {
@@ -465,16 +475,21 @@ namespace DeflectiveArmor
                 InformationManager.DisplayMessage(new InformationMessage("<< Aura Active >>", Color.ConvertStringToColor("#D65252FF")));
                 int i = 0;
 
-                // We create the point light with the radius chosen for the time of day
-                Light light = Light.CreatePointLight(_Radius);
-                // With the intensity chosen for the time of day
-                light.Intensity = _Intensity;
-                // With color green
-                light.LightColor = new Vec3(0f, 127f, 14f);
+                Light light = null;
+                Skeleton skeleton = null;
+                _GameThread.Enqueue(() =>
+                {
+                    // We create the point light with the radius chosen for the time of day
+                    light = Light.CreatePointLight(_Radius);
+                    // With the intensity chosen for the time of day
+                    light.Intensity = _Intensity;
+                    // With color green
+                    light.LightColor = new Vec3(0f, 127f, 14f);
 
-                // We attach Light to Player HEAD
-                Skeleton skeleton = Agent.Main.AgentVisuals.GetSkeleton();
-                skeleton.AddComponentToBone((int)Game.Current.HumanMonster.HeadLookDirectionBoneIndex, light);
+                    // We attach Light to Player HEAD
+                    skeleton = Agent.Main.AgentVisuals.GetSkeleton();
+                    skeleton.AddComponentToBone((int)Game.Current.HumanMonster.HeadLookDirectionBoneIndex, light);
+                });
 
                 while (i < 3000)
                 {
@@ -486,44 +501,47 @@ namespace DeflectiveArmor
                         return;
 
                     // Around 30sec
-                    foreach (Mission.Missile missile in Mission.Current.Missiles.ToList())
+                    _GameThread.Enqueue(() =>
                     {
-                        if (missile == null) continue;
-
-                        if (missile.ShooterAgent == null) { continue; }
-
-                        lock (missile)
+                        foreach (Mission.Missile missile in Mission.Current.Missiles.ToList())
                         {
-                            Agent shooter = missile.ShooterAgent;
+                            if (missile == null) continue;
 
-                            // Get only Ennemy, no need to have his arrow
-                            if (shooter.IsEnemyOf(Agent.Main))
+                            if (missile.ShooterAgent == null) { continue; }
+
+                            lock (missile)
                             {
-                                float distance = missile.GetPosition().Distance(Agent.Main.Position);
-                                if (distance < 8f && distance > 0)
-                                {
-                                    MatrixFrame identity = new MatrixFrame(Mat3.Identity, new Vec3(0f, 0f, 0f)).Elevate(0.1f);
-                                    ParticleSystem particleSystem = ParticleSystem.CreateParticleSystemAttachedToEntity("psys_game_ballista_water_coll", missile.Entity, ref identity);
-                                    missile.Entity.AddComponent(particleSystem);
+                                Agent shooter = missile.ShooterAgent;
 
-                                    MatrixFrame globalFrame = missile.Entity.GetGlobalFrame();
-                                    Vec3 vec = Vec3.Zero;
-                                    Vec3 normal = vec;
-                                    Vec3 direction = vec;
-                                    missile.Entity.SetMobility(GameEntity.Mobility.stationary);
-                                    Mission.Current.HandleMissileCollisionReaction(missile.Index, Mission.MissileCollisionReaction.BounceBack, globalFrame, missile.ShooterAgent, null, false, Convert.ToSByte(-1), null, normal, direction, -1);
-                                    Mission.Current.RemoveMissileAsClient(missile.Index);
-                                    missile.Entity.FadeOut(0, true);
+                                // Get only Ennemy, no need to have his arrow
+                                if (shooter.IsEnemyOf(Agent.Main))
+                                {
+                                    float distance = missile.GetPosition().Distance(Agent.Main.Position);
+                                    if (distance < 8f && distance > 0)
+                                    {
+                                        MatrixFrame identity = new MatrixFrame(Mat3.Identity, new Vec3(0f, 0f, 0f)).Elevate(0.1f);
+                                        ParticleSystem particleSystem = ParticleSystem.CreateParticleSystemAttachedToEntity("psys_game_ballista_water_coll", missile.Entity, ref identity);
+                                        missile.Entity.AddComponent(particleSystem);
+
+                                        MatrixFrame globalFrame = missile.Entity.GetGlobalFrame();
+                                        Vec3 vec = Vec3.Zero;
+                                        Vec3 normal = vec;
+                                        Vec3 direction = vec;
+                                        missile.Entity.SetMobility(GameEntity.Mobility.stationary);
+                                        Mission.Current.HandleMissileCollisionReaction(missile.Index, Mission.MissileCollisionReaction.BounceBack, globalFrame, missile.ShooterAgent, null, false, Convert.ToSByte(-1), null, normal, direction, -1);
+                                        Mission.Current.RemoveMissileAsClient(missile.Index);
+                                        missile.Entity.FadeOut(0, true);
+                                    }
                                 }
                             }
                         }
-                    }
+                    });
                     i++;
                     Thread.Sleep(10);
                 }
 
                 // Remove light now
-                skeleton.RemoveComponent(light);
+                _GameThread.Enqueue(() => skeleton.RemoveComponent(light));
                 InformationManager.DisplayMessage(new InformationMessage("<< Aura Ended >>", Color.ConvertStringToColor("#D65252FF")));
 
                 Thread.Sleep(10000);
