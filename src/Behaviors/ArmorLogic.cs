@@ -16,7 +16,7 @@ namespace DeflectiveArmor
     {
 
         private readonly ConfigParam config;
-        private Thread t;
+        private Thread _AuraThread;
         private System.Threading.Timer _TimerDot;
 
         // Deflect arrow parameters
@@ -32,11 +32,11 @@ namespace DeflectiveArmor
         private static List<Agent> _Poisonned = new List<Agent>();
 
         // Engine calls of the aura thread and the poison timer, run on the game thread at its next mission tick
-        private static ConcurrentQueue<Action> _GameThread = new ConcurrentQueue<Action>();
+        private static ConcurrentQueue<Action> _GameThreadActions = new ConcurrentQueue<Action>();
 
-        public ArmorLogic(ConfigParam skills)
+        public ArmorLogic(ConfigParam config)
         {
-            config = skills;
+            this.config = config;
         }
         public void Initialize()
         {
@@ -53,7 +53,7 @@ namespace DeflectiveArmor
                 _Radius = 3f;
             }
 
-            _TimerDot = new System.Threading.Timer(state => _GameThread.Enqueue(() => DotApply(state)), null, 2000, 2000);
+            _TimerDot = new System.Threading.Timer(state => _GameThreadActions.Enqueue(() => DotApply(state)), null, 2000, 2000);
 
             OnMainAgentWieldedItemChange();
             Agent.Main.OnMainAgentWieldedItemChange += OnMainAgentWieldedItemChange;
@@ -72,7 +72,7 @@ namespace DeflectiveArmor
             if (_TimerDot != null)
                 _TimerDot.Dispose();
 
-            _GameThread = new ConcurrentQueue<Action>();
+            _GameThreadActions = new ConcurrentQueue<Action>();
 
             base.OnRemoveBehaviour();
         }
@@ -106,7 +106,7 @@ namespace DeflectiveArmor
             try
             {
                 Action action;
-                while (_GameThread.TryDequeue(out action))
+                while (_GameThreadActions.TryDequeue(out action))
                     action();
 
                 bool flag = !_initialized && Mission.Current != null && Agent.Main != null && Hero.MainHero != null;
@@ -121,17 +121,17 @@ namespace DeflectiveArmor
                     if (myEquipment != null)
                     {
                         // Check only for armor, no need to look further
-                        EquipmentElement headArmor = myEquipment.GetEquipmentFromSlot(EquipmentIndex.Body);
+                        EquipmentElement bodyArmor = myEquipment.GetEquipmentFromSlot(EquipmentIndex.Body);
                         EquipmentElement headCover = myEquipment.GetEquipmentFromSlot(EquipmentIndex.Head);
                         EquipmentElement capeArmor = myEquipment.GetEquipmentFromSlot(EquipmentIndex.Cape);
                         EquipmentElement legArmor = myEquipment.GetEquipmentFromSlot(EquipmentIndex.Leg);
-                        EquipmentElement legGloves = myEquipment.GetEquipmentFromSlot(EquipmentIndex.Gloves);
+                        EquipmentElement gloves = myEquipment.GetEquipmentFromSlot(EquipmentIndex.Gloves);
 
-                        if (!headArmor.IsEmpty) if (headArmor.Item.Name.ToString() == config.Armor) bEquipPiece += 1;
+                        if (!bodyArmor.IsEmpty) if (bodyArmor.Item.Name.ToString() == config.Armor) bEquipPiece += 1;
                         if (!headCover.IsEmpty) if (headCover.Item.Name.ToString() == config.Head) bEquipPiece += 2;
                         if (!capeArmor.IsEmpty) if (capeArmor.Item.Name.ToString() == config.Cape) bEquipPiece += 4;
                         if (!legArmor.IsEmpty) if (legArmor.Item.Name.ToString() == config.Legs) bEquipPiece += 8;
-                        if (!legGloves.IsEmpty) if (legGloves.Item.Name.ToString() == config.Gloves) bEquipPiece += 16;
+                        if (!gloves.IsEmpty) if (gloves.Item.Name.ToString() == config.Gloves) bEquipPiece += 16;
 
                     }
                     if (bEquipPiece > 0)
@@ -317,16 +317,16 @@ namespace DeflectiveArmor
             {
                 if ((affectorAgent == Agent.Main) && (affectedAgent.IsHuman))
                 {
-                    bool flag = false;
+                    bool alreadyPoisoned = false;
                     foreach (Agent item in _Poisonned)
                     {
                         if (item.Index == affectedAgent.Index)
                         {
-                            flag = true;
+                            alreadyPoisoned = true;
                             break;
                         }
                     }
-                    if (!flag)
+                    if (!alreadyPoisoned)
                         _Poisonned.Add(affectedAgent);
                 }
             }
@@ -449,21 +449,21 @@ namespace DeflectiveArmor
         {
             if(_AuraEnable)
             {
-                if (t != null)
-                    if (t.IsAlive)
+                if (_AuraThread != null)
+                    if (_AuraThread.IsAlive)
                         return;
 
-                t = new Thread(ThreadProc);
-                t.Start();
+                _AuraThread = new Thread(ThreadProc);
+                _AuraThread.Start();
                 _ThreadEnable = true;
             }
         }
         private void CleanAllThread()
         {
-            if (t.IsAlive)
+            if (_AuraThread.IsAlive)
             {
-                LogHelper.WriteToFile("Normal aborting : " + t.Name, "CleanAllThread", "*");
-                t.Abort();
+                LogHelper.WriteToFile("Normal aborting : " + _AuraThread.Name, "CleanAllThread", "*");
+                _AuraThread.Abort();
             }
         }
 
@@ -477,7 +477,7 @@ namespace DeflectiveArmor
 
                 Light light = null;
                 Skeleton skeleton = null;
-                _GameThread.Enqueue(() =>
+                _GameThreadActions.Enqueue(() =>
                 {
                     // We create the point light with the radius chosen for the time of day
                     light = Light.CreatePointLight(_Radius);
@@ -501,7 +501,7 @@ namespace DeflectiveArmor
                         return;
 
                     // Around 30sec
-                    _GameThread.Enqueue(() =>
+                    _GameThreadActions.Enqueue(() =>
                     {
                         foreach (Mission.Missile missile in Mission.Current.Missiles.ToList())
                         {
@@ -541,7 +541,7 @@ namespace DeflectiveArmor
                 }
 
                 // Remove light now
-                _GameThread.Enqueue(() => skeleton.RemoveComponent(light));
+                _GameThreadActions.Enqueue(() => skeleton.RemoveComponent(light));
                 InformationManager.DisplayMessage(new InformationMessage("<< Aura Ended >>", Color.ConvertStringToColor("#D65252FF")));
 
                 Thread.Sleep(10000);
