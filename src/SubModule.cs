@@ -103,9 +103,9 @@ namespace DeflectiveArmor
             // Inventory
             try
             {
-                foreach (ItemRosterElement item1 in Hero.MainHero.PartyBelongedTo.ItemRoster)
+                foreach (ItemRosterElement rosterElement in Hero.MainHero.PartyBelongedTo.ItemRoster)
                 {
-                    InvItemInfo InvII = new InvItemInfo(item1.EquipmentElement.Item.Name.ToString(), item1);
+                    InvItemInfo InvII = new InvItemInfo(rosterElement.EquipmentElement.Item.Name.ToString(), rosterElement);
 
                     foreach (ArmorPieces pieces in ListArmor)
                     {
@@ -136,11 +136,11 @@ namespace DeflectiveArmor
                     Equipment myEquipment = Hero.MainHero.BattleEquipment;
                     for (int i = 0; i < 10; i++)
                     {
-                        EquipmentElement item2 = myEquipment.GetEquipmentFromSlot((EquipmentIndex)i);
-                        if (!item2.IsEmpty)
+                        EquipmentElement equipmentElement = myEquipment.GetEquipmentFromSlot((EquipmentIndex)i);
+                        if (!equipmentElement.IsEmpty)
                         {
                             foreach (ArmorPieces pieces in ListArmor)
-                                if (item2.Item.Name.ToString() == pieces.Name && !pieces.GotIt)
+                                if (equipmentElement.Item.Name.ToString() == pieces.Name && !pieces.GotIt)
                                 {
                                     if (config.DebugOutput) LogHelper.WriteToFile("Found : " + pieces.Name, "Battle equipment", "*");
                                     pieces.GotIt = true;
@@ -167,9 +167,9 @@ namespace DeflectiveArmor
             {
                 if (!stop)
                 {
-                    foreach (ItemObject item3 in ItemObject.All)
+                    foreach (ItemObject itemObject in ItemObject.All)
                     {
-                        aII = new AllItemInfo(item3.Name.ToString(), item3);
+                        aII = new AllItemInfo(itemObject.Name.ToString(), itemObject);
                         foreach (ArmorPieces pieces in ListArmor)
                             if (aII.name == pieces.Name && !pieces.GotIt)
                             {
