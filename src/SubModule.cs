@@ -39,7 +39,7 @@ namespace DeflectiveArmor
 
         public override void OnMissionBehaviourInitialize(Mission mission)
         {
-            mission.AddMissionBehaviour((MissionBehaviour)new ArmorLogic(config));
+            mission.AddMissionBehaviour(new ArmorLogic(config));
             CheckInvotory();
             if (config.DebugOutput) LogHelper.WriteToFile("Enjoy !!", "<< Mission start >>", "*");
         }

@@ -109,8 +109,7 @@ namespace DeflectiveArmor
                 while (_GameThreadActions.TryDequeue(out action))
                     action();
 
-                bool flag = !_initialized && Mission.Current != null && Agent.Main != null && Hero.MainHero != null;
-                if (flag)
+                if (!_initialized && Mission.Current != null && Agent.Main != null && Hero.MainHero != null)
                 {
                     _initialized = true;
                     Initialize();
@@ -270,7 +269,7 @@ namespace DeflectiveArmor
                         if (config.DebugOutput) LogHelper.WriteToFile($"Missile position : {_Missile.GetPosition()} ", "OnAgentShootMissile", "*");
                         attackerAgent.TeleportToPosition(_Missile.GetPosition());
                         MatrixFrame identity = new MatrixFrame(Mat3.Identity, new Vec3(0f, 0f, 0f)).Elevate(0.1f);
-                        ParticleSystem ps = ParticleSystem.CreateParticleSystemAttachedToEntity("psys_game_burning_boulder_coll", _Missile.Entity, ref identity);
+                        ParticleSystem.CreateParticleSystemAttachedToEntity("psys_game_burning_boulder_coll", _Missile.Entity, ref identity);
                         _Missile = null;
                     }
                 }
@@ -357,7 +356,7 @@ namespace DeflectiveArmor
                                 if (skeleton != null)
                                 {
                                     MatrixFrame identity = new MatrixFrame(Mat3.Identity, new Vec3(0f, 0f, 0f)).Elevate(0.1f);
-                                    ParticleSystem particle = ParticleSystem.CreateParticleSystemAttachedToBone("psys_game_blood_1", skeleton, Game.Current.HumanMonster.MainHandItemBoneIndex, ref identity);
+                                    ParticleSystem.CreateParticleSystemAttachedToBone("psys_game_blood_1", skeleton, Game.Current.HumanMonster.MainHandItemBoneIndex, ref identity);
                                 }
                             }
                             else
@@ -427,8 +426,7 @@ namespace DeflectiveArmor
                         dial = new Vec3(0, 1, 0);
                     }
 
-                    MatrixFrame frame = agent.Frame;
-                    b.SwingDirection = frame.rotation.TransformToParent(dial);
+                    b.SwingDirection = agent.Frame.rotation.TransformToParent(dial);
                     b.SwingDirection.Normalize();
                     b.Direction = b.SwingDirection;
                     b.DamageCalculated = true;
@@ -488,7 +486,7 @@ namespace DeflectiveArmor
 
                     // We attach Light to Player HEAD
                     skeleton = Agent.Main.AgentVisuals.GetSkeleton();
-                    skeleton.AddComponentToBone((int)Game.Current.HumanMonster.HeadLookDirectionBoneIndex, light);
+                    skeleton.AddComponentToBone(Game.Current.HumanMonster.HeadLookDirectionBoneIndex, light);
                 });
 
                 while (i < 3000)
@@ -524,11 +522,8 @@ namespace DeflectiveArmor
                                         missile.Entity.AddComponent(particleSystem);
 
                                         MatrixFrame globalFrame = missile.Entity.GetGlobalFrame();
-                                        Vec3 vec = Vec3.Zero;
-                                        Vec3 normal = vec;
-                                        Vec3 direction = vec;
                                         missile.Entity.SetMobility(GameEntity.Mobility.stationary);
-                                        Mission.Current.HandleMissileCollisionReaction(missile.Index, Mission.MissileCollisionReaction.BounceBack, globalFrame, missile.ShooterAgent, null, false, Convert.ToSByte(-1), null, normal, direction, -1);
+                                        Mission.Current.HandleMissileCollisionReaction(missile.Index, Mission.MissileCollisionReaction.BounceBack, globalFrame, missile.ShooterAgent, null, false, -1, null, Vec3.Zero, Vec3.Zero, -1);
                                         Mission.Current.RemoveMissileAsClient(missile.Index);
                                         missile.Entity.FadeOut(0, true);
                                     }

@@ -27,8 +27,7 @@ namespace DeflectiveArmor
 
             if (!File.Exists(logPathFull))
             {
-                var temp = File.Create(logPathFull);
-                temp.Close();
+                File.Create(logPathFull).Close();
             }
 
             using (StreamWriter writer = new StreamWriter(logPathFull, true))
