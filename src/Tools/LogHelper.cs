@@ -8,7 +8,7 @@ namespace DeflectiveArmor
     {
         static string thePath = "*";
 
-        public static void WriteToFile(string errorMessage, string className, string optioPath = "*")
+        public static void WriteToFile(string errorMessage, string className, string optionalPath = "*")
         {
             DateTime dt = DateTime.Now;
             string formatFull = string.Format("{0:yyyy-MM-dd}", dt);
@@ -16,7 +16,7 @@ namespace DeflectiveArmor
             logFileName = logFileName.Replace("/", "-");
 
             if (thePath == "*")
-                thePath = optioPath;
+                thePath = optionalPath;
 
             string logPathFull =
                 string.Format("{0}{1}", thePath, logFileName);
